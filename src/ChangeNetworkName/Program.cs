@@ -509,16 +509,16 @@ namespace ChangeNetworkName
 
             if (args.Length != 0)
             {
-                for (int j = 0; j < ((args.Length / 2) * 2); j++)
+                for (int j = 0; j < args.Length; j++)
                 {
-                    if (args[j] == "-n" || args[j] == "-N")
+                    if ((args[j] == "-n" || args[j] == "-N") && j + 1 < args.Length)
                     {
                         net_org = args[++j];
                         //Remove ["]
                         net_org = net_org.TrimStart('\"');
                         net_org = net_org.TrimEnd('\"');
                     }
-                    else if (args[j] == "-t" || args[j] == "-T")
+                    else if ((args[j] == "-t" || args[j] == "-T") && j + 1 < args.Length)
                     {
                         net_temp = args[++j];
                         //Remove ["]
