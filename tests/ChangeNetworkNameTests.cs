@@ -5,10 +5,19 @@ namespace Tests
     public class ChangeNetworkNameTests
     {
         private const string Net = "{4d36e972-e325-11ce-bfc1-08002be10318}";
-        private const string Class = @"SYSTEM\ControlSet001\Control\Class\" + Net + @"\";
         private const string Pci = @"SYSTEM\ControlSet001\Enum\PCI\";
 
         private static readonly string[] ControlSets = { "ControlSet001", "CurrentControlSet", "ControlSet002" };
+
+        private static string ClassKey(string set)
+        {
+            return @"SYSTEM\" + set + @"\Control\Class\" + Net + @"\";
+        }
+
+        private static string NetworkKey(string set)
+        {
+            return @"SYSTEM\" + set + @"\Control\Network\" + Net + @"\";
+        }
 
         /// <summary>A machine with the keys that ChangeNetworkName opens.</summary>
         private static Machine NetworkMachine(string wmi)
@@ -16,10 +25,10 @@ namespace Tests
             var machine = new Machine(wmi);
             foreach (string set in ControlSets)
             {
-                machine.Key(@"SYSTEM\" + set + @"\Control\Class\" + Net);
-                machine.Key(@"SYSTEM\" + set + @"\Control\Network\" + Net);
+                machine.Key(ClassKey(set));
+                machine.Key(NetworkKey(set));
             }
-            machine.Key(@"SYSTEM\ControlSet001\Enum\PCI");
+            machine.Key(Pci);
             return machine;
         }
 
@@ -35,7 +44,7 @@ namespace Tests
 
         private static void DriverKey(Machine machine, string set, string driver, string instance, int subkeys)
         {
-            string key = @"SYSTEM\" + set + @"\Control\Class\" + Net + @"\" + driver;
+            string key = ClassKey(set) + driver;
             machine.Key(key, @"DeviceInstanceID=PCI\" + instance);
             for (int i = 0; i < subkeys; i++)
             {
@@ -61,11 +70,11 @@ namespace Tests
 
             machine.Run("ChangeNetworkName");
 
-            Assert.True(machine.HasKey(Class + "0000"));
+            Assert.True(machine.HasKey(ClassKey("ControlSet001") + "0000"));
             Assert.True(machine.HasKey(Pci + @"VEN_A\1"));
             foreach (string set in ControlSets)
             {
-                Assert.False(machine.HasKey(@"SYSTEM\" + set + @"\Control\Class\" + Net + @"\0001"));
+                Assert.False(machine.HasKey(ClassKey(set) + "0001"));
             }
             Assert.False(machine.HasKey(Pci + @"VEN_B\1"));
             Assert.False(machine.HasKey(Pci + @"VEN_C\1"));
@@ -95,8 +104,8 @@ namespace Tests
                 Machine.Nic("~LANTEMP 3", @"PCI\VEN_A\2", "PCI bus 2, device 0, function 0"));
             foreach (string set in new[] { "CurrentControlSet", "ControlSet002" })
             {
-                machine.Key(@"SYSTEM\" + set + @"\Control\Network\" + Net + @"\{1}\Connection", "Name=Local Area Connection");
-                machine.Key(@"SYSTEM\" + set + @"\Control\Network\" + Net + @"\{3}\Connection", "Name=Local Area Connection 3");
+                machine.Key(NetworkKey(set) + @"{1}\Connection", "Name=Local Area Connection");
+                machine.Key(NetworkKey(set) + @"{3}\Connection", "Name=Local Area Connection 3");
             }
 
             machine.Run("ChangeNetworkName");
@@ -104,8 +113,8 @@ namespace Tests
             Assert.Equal(new[] { "Local Area Connection", "Local Area Connection 3" }, machine.Names());
             foreach (string set in new[] { "CurrentControlSet", "ControlSet002" })
             {
-                Assert.True(machine.HasKey(@"SYSTEM\" + set + @"\Control\Network\" + Net + @"\{1}"));
-                Assert.False(machine.HasKey(@"SYSTEM\" + set + @"\Control\Network\" + Net + @"\{3}"));
+                Assert.True(machine.HasKey(NetworkKey(set) + @"{1}"));
+                Assert.False(machine.HasKey(NetworkKey(set) + @"{3}"));
             }
         }
 
