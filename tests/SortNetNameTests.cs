@@ -7,9 +7,9 @@ namespace Tests
         [Fact]
         public void OnboardPortsTakeTheirBiosLanNumberAndUsbAdaptersFollow()
         {
-            // LAN1 is bus 0x1A, LAN2 bus 0, device 0x1C, function 1; each is named for the other.
+            // LAN1 is bus 0x1A, LAN2 bus 0, device 0x1C, function 1; each is named for the other. LAN3 gives no whole location.
             var machine = new Machine("<Win32_OperatingSystem><MUILanguages>en-US</MUILanguages></Win32_OperatingSystem>" +
-                "<Win32_OnBoardDevice Description='LAN1 1A0000' /><Win32_OnBoardDevice Description='LAN2 001C01' />" +
+                "<Win32_OnBoardDevice Description='LAN1 1A0000' /><Win32_OnBoardDevice Description='LAN2 001C01' /><Win32_OnBoardDevice Description='LAN3 02' />" +
                 Machine.Nic("Ethernet 2", @"PCI\VEN_1\1", "PCI bus 26, device 0, function 0") +
                 Machine.Nic("Ethernet", @"PCI\VEN_1\2", "PCI bus 0, device 28, function 1") +
                 Machine.Nic("Ethernet 7", @"USB\VID_1\1", "Port_#0001.Hub_#0001"));

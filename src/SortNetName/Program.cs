@@ -74,7 +74,7 @@ namespace SortNetName
                     {
                         location loc;
                         loc = new location();
-                        Match match = Regex.Match(o["Description"].ToString(), @"LAN([0-9]+) ([0-9A-F]+)");
+                        Match match = Regex.Match(o["Description"].ToString(), @"LAN([0-9]+) ([0-9A-F]{6})");
                         if (match.Success)
                         {
                             loc.LAN = int.Parse(match.Groups[1].Value);
