@@ -87,13 +87,15 @@ namespace Tests
             var machine = NetworkMachine(
                 Machine.Nic("LAN", @"PCI\VEN_A\1", "PCI bus 2, device 0, function 0") +
                 Machine.Nic("LAN 2", @"PCI\VEN_A\2", "PCI bus 3, device 0, function 0") +
+                Machine.Nic("LAN 4", @"PCI\VEN_A\4", "PCI bus 1, device 0, function 1") +
                 Machine.Nic("LAN 3", @"PCI\VEN_A\3", "PCI bus 1, device 0, function 0") +
+                Machine.Nic("LAN 5", @"USB\VID_A\1", "Port_#0001.Hub_#0001") +
                 Machine.Nic("Wi-Fi", @"PCI\VEN_W\1", "PCI bus 0, device 0, function 0"));
 
             string output = machine.Run("ChangeNetworkName", "-n", "LAN", "-t", "TMP");
 
             Assert.Contains("newname=\"TMP 2\"", output);
-            Assert.Equal(new[] { "LAN 2", "LAN 3", "LAN", "Wi-Fi" }, machine.Names());
+            Assert.Equal(new[] { "LAN 3", "LAN 4", "LAN 2", "LAN", "LAN 5", "Wi-Fi" }, machine.Names());
         }
 
         [Fact]

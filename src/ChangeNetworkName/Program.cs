@@ -92,6 +92,10 @@ namespace ChangeNetworkName
 
             for (int i = 1; i < paths.Length; i++)
             {
+                if (OSVersion.Equals("Windows 10") && i == (paths.Length - 1))
+                {
+                    break;
+                }
 
                 string NetworkKeyLocationControlClass = paths[i];
                 RegistryKey classGuidLocationNetwork = Registry.LocalMachine.OpenSubKey(NetworkKeyLocationControlClass, true);
@@ -141,7 +145,7 @@ namespace ChangeNetworkName
             int index = 0;
             bool IsNumber = false;
             string[] arr = { "", "", "" };
-            foreach (char c in location)
+            foreach (char c in location + " ") // a space ends the last number too
             {
                 if (!IsNumber && char.IsNumber(c))
                 {
