@@ -45,5 +45,19 @@ namespace Tests
             Assert.Contains("No network interface need to rename", output);
             Assert.Equal(new[] { "Ethernet", "Ethernet 2" }, machine.Names());
         }
+
+        [Fact]
+        public void ARenameThatNetshRefusesIsReportedAsFailed()
+        {
+            // LAN2 has no number, so it goes through tempNet 2; an add-in card holds "Ethernet 2".
+            var machine = new Machine("<Win32_OperatingSystem><MUILanguages>en-US</MUILanguages></Win32_OperatingSystem>" +
+                "<Win32_OnBoardDevice Description='LAN2 020000' />" +
+                Machine.Nic("Local Area Connection", @"PCI\VEN_1\1", "PCI bus 2, device 0, function 0") +
+                Machine.Nic("Ethernet 2", @"PCI\VEN_1\2", "PCI bus 5, device 0, function 0"));
+
+            string output = machine.Run("SortNetName");
+
+            Assert.Contains("Set network interface \"tempNet 2\" to \"Ethernet 2\"\nThe name \"Ethernet 2\" is already in use.\nFAIL!", output);
+        }
     }
 }

@@ -33,10 +33,15 @@ namespace SortNetName
                         Console.WriteLine("Timeout! Process will be killed");
                         process.Kill();
                     }
+                    if (process.ExitCode != 0)
+                    {
+                        throw new Exception(startInfo.FileName + " exit code " + process.ExitCode);
+                    }
                     process.Close();
                 }
                 catch
                 {
+                    throw; // RenameNet prints FAIL!
                 }
             }
         }
