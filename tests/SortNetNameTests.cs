@@ -4,11 +4,13 @@ namespace Tests
 
     public class SortNetNameTests
     {
+        private const string English = "<Win32_OperatingSystem><MUILanguages>en-US</MUILanguages></Win32_OperatingSystem>";
+
         [Fact]
         public void OnboardPortsTakeTheirBiosLanNumberAndUsbAdaptersFollow()
         {
             // LAN1 is bus 0x1A, LAN2 bus 0, device 0x1C, function 1; each is named for the other. LAN3 gives no whole location.
-            var machine = new Machine("<Win32_OperatingSystem><MUILanguages>en-US</MUILanguages></Win32_OperatingSystem>" +
+            var machine = new Machine(English +
                 "<Win32_OnBoardDevice Description='LAN1 1A0000' /><Win32_OnBoardDevice Description='LAN2 001C01' /><Win32_OnBoardDevice Description='LAN3 02' />" +
                 Machine.Nic("Ethernet 2", @"PCI\VEN_1\1", "PCI bus 26, device 0, function 0") +
                 Machine.Nic("Ethernet", @"PCI\VEN_1\2", "PCI bus 0, device 28, function 1") +
@@ -35,7 +37,7 @@ namespace Tests
         [Fact]
         public void PortsAlreadyInBiosOrderAreLeftAlone()
         {
-            var machine = new Machine("<Win32_OperatingSystem><MUILanguages>en-US</MUILanguages></Win32_OperatingSystem>" +
+            var machine = new Machine(English +
                 "<Win32_OnBoardDevice Description='LAN1 030000' /><Win32_OnBoardDevice Description='LAN2 020000' />" +
                 Machine.Nic("Ethernet", @"PCI\VEN_1\1", "PCI bus 3, device 0, function 0") +
                 Machine.Nic("Ethernet 2", @"PCI\VEN_1\2", "PCI bus 2, device 0, function 0"));
@@ -50,7 +52,7 @@ namespace Tests
         public void ARenameThatNetshRefusesIsReportedAsFailed()
         {
             // LAN2 has no number, so it goes through tempNet 2; an add-in card holds "Ethernet 2".
-            var machine = new Machine("<Win32_OperatingSystem><MUILanguages>en-US</MUILanguages></Win32_OperatingSystem>" +
+            var machine = new Machine(English +
                 "<Win32_OnBoardDevice Description='LAN2 020000' />" +
                 Machine.Nic("Local Area Connection", @"PCI\VEN_1\1", "PCI bus 2, device 0, function 0") +
                 Machine.Nic("Ethernet 2", @"PCI\VEN_1\2", "PCI bus 5, device 0, function 0"));
