@@ -51,12 +51,12 @@ namespace SortNetName
             Console.WriteLine(string.Format("Set network interface \"{0}\" to \"{1}\"", name, newname));
             try
             {
-                string newFilath = Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\netsh.exe";
+                string netshPath = Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\netsh.exe";
 
                 int timewait = 30000;
                 ProcessStartInfo procStartInfo = new ProcessStartInfo();
                 procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                procStartInfo.FileName = newFilath;
+                procStartInfo.FileName = netshPath;
                 procStartInfo.Arguments = string.Format("interface set interface name=\"{0}\" newname=\"{1}\"", name, newname);
                 CreateProcess(procStartInfo, timewait);
                 Console.WriteLine("Success!\n");
@@ -151,7 +151,7 @@ namespace SortNetName
             return false;
         }
 
-        private static string GetOldNetName(string devideID)
+        private static string GetOldNetName(string deviceID)
         {
             using (var mc = new ManagementClass("Win32_NetworkAdapter"))
             {
@@ -160,7 +160,7 @@ namespace SortNetName
                 {
                     if (o["PNPDeviceID"] != null)
                     {
-                        if (o["PNPDeviceID"].ToString() == devideID && o["PhysicalAdapter"].ToString() == "True")
+                        if (o["PNPDeviceID"].ToString() == deviceID && o["PhysicalAdapter"].ToString() == "True")
                         {
                             return o["NetConnectionID"].ToString();
                         }
@@ -196,7 +196,7 @@ namespace SortNetName
 
             Console.WriteLine("Network interface sorting ...");
 
-            bool nothingtowork = false;
+            bool needRename = false;
             bool isChinese = CheckChineseLanguage();
 
             using (var mc = new ManagementClass("Win32_PnPSignedDriver"))
@@ -256,7 +256,7 @@ namespace SortNetName
                         Match match = Regex.Match(o["NetConnectionID"].ToString(), @"tempNet ([0-9]+)");
                         if (match.Success)
                         {
-                            nothingtowork = true;
+                            needRename = true;
                             if (isChinese)
                             {
                                 if (match.Groups[1].Value == "1") RenameNet(o["NetConnectionID"].ToString(), "乙太網路");
@@ -274,7 +274,7 @@ namespace SortNetName
                 mc.Dispose();
             }
 
-            if (!nothingtowork) Console.WriteLine("No network interface need to rename");
+            if (!needRename) Console.WriteLine("No network interface need to rename");
 
             Console.WriteLine("Done");
         }
