@@ -24,25 +24,18 @@ namespace SortNetName
         {
             using (Process process = new Process())
             {
-                try
+                process.StartInfo = startInfo;
+                process.Start();
+                if (!process.WaitForExit(wait))
                 {
-                    process.StartInfo = startInfo;
-                    process.Start();
-                    if (!process.WaitForExit(wait))
-                    {
-                        Console.WriteLine("Timeout! Process will be killed");
-                        process.Kill();
-                    }
-                    if (process.ExitCode != 0)
-                    {
-                        throw new Exception(startInfo.FileName + " exit code " + process.ExitCode);
-                    }
-                    process.Close();
+                    Console.WriteLine("Timeout! Process will be killed");
+                    process.Kill();
                 }
-                catch
+                if (process.ExitCode != 0)
                 {
-                    throw; // RenameNet prints FAIL!
+                    throw new Exception(startInfo.FileName + " exit code " + process.ExitCode);
                 }
+                process.Close();
             }
         }
 
@@ -77,8 +70,7 @@ namespace SortNetName
                 {
                     if (o["Description"] != null)
                     {
-                        location loc;
-                        loc = new location();
+                        location loc = new location();
                         Match match = Regex.Match(o["Description"].ToString(), @"LAN([0-9]+) ([0-9A-F]{6})");
                         if (match.Success)
                         {
@@ -189,9 +181,7 @@ namespace SortNetName
 
             NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 
-            int i = networkInterfaces.Length;
-            i--;
-            int USBCount = i - LANCount;
+            int USBCount = networkInterfaces.Length - 1 - LANCount;
             int nicCount = LANCount;
 
             Console.WriteLine("Network interface sorting ...");
