@@ -97,8 +97,8 @@ namespace ChangeNetworkName
                     break;
                 }
 
-                string NetworkKeyLocationControlClass = paths[i];
-                RegistryKey classGuidLocationNetwork = Registry.LocalMachine.OpenSubKey(NetworkKeyLocationControlClass, true);
+                string NetworkKeyLocationControlNetwork = paths[i];
+                RegistryKey classGuidLocationNetwork = Registry.LocalMachine.OpenSubKey(NetworkKeyLocationControlNetwork, true);
 
                 foreach (string instanceNetwork in classGuidLocationNetwork.GetSubKeyNames())
                 {
@@ -231,11 +231,11 @@ namespace ChangeNetworkName
                             break;
                         }
                         string _friendlyName = classGuidInstance.GetValue("FriendlyName").ToString();
-                        string _drive = classGuidInstance.GetValue("Driver").ToString();
+                        string _driver = classGuidInstance.GetValue("Driver").ToString();
 
                         if (classGuidInstance.SubKeyCount >= 4)
                         {
-                            string[] arr = _drive.Split('\\');
+                            string[] arr = _driver.Split('\\');
                             string driverpackage = arr[(arr.Length - 1)];
                             existDeviceList.Add(driverpackage);
 
@@ -256,7 +256,7 @@ namespace ChangeNetworkName
 
                         if (classGuidInstance.SubKeyCount < 4)
                         {
-                            string[] arr = _drive.Split('\\');
+                            string[] arr = _driver.Split('\\');
                             string driverpackage = arr[(arr.Length - 1)];
                             if (!(existDeviceList.Contains(driverpackage)))
                             {
@@ -391,8 +391,8 @@ namespace ChangeNetworkName
                 Console.WriteLine(_lp);
                 RegistryKey rk = Registry.LocalMachine.OpenSubKey(_lp, true);
                 Console.WriteLine("FriendlyName = {0} ", rk.GetValue("FriendlyName").ToString());
-                string _painName = rk.GetValue("FriendlyName").ToString().Split('#')[0];
-                string _name = _painName + "#" + newFriendlyName;
+                string _plainName = rk.GetValue("FriendlyName").ToString().Split('#')[0];
+                string _name = _plainName + "#" + newFriendlyName;
                 rk.SetValue("FriendlyName", _name);
                 rk.Close();
                 Console.WriteLine("Set FriendlyName {0} success",_name);
@@ -551,17 +551,17 @@ namespace ChangeNetworkName
                 {
                     string _lpDeviceId = "";
                     string _lpLocation = "";
-                    string _lpFriendlyName = "";
+                    string _lpPropertyName = "";
 
-                    _lpFriendlyName = "DeviceID";
-                    if (pnpSignedDriverClassObject[_lpFriendlyName] != null)
+                    _lpPropertyName = "DeviceID";
+                    if (pnpSignedDriverClassObject[_lpPropertyName] != null)
                     {
-                        _lpDeviceId = pnpSignedDriverClassObject[_lpFriendlyName].ToString();
+                        _lpDeviceId = pnpSignedDriverClassObject[_lpPropertyName].ToString();
                     }
-                    _lpFriendlyName = "Location";
-                    if (pnpSignedDriverClassObject[_lpFriendlyName] != null)
+                    _lpPropertyName = "Location";
+                    if (pnpSignedDriverClassObject[_lpPropertyName] != null)
                     {
-                        _lpLocation = pnpSignedDriverClassObject[_lpFriendlyName].ToString();
+                        _lpLocation = pnpSignedDriverClassObject[_lpPropertyName].ToString();
                     }
                     if (_lpLocation != "" && _lpDeviceId != "")
                     {
@@ -585,21 +585,21 @@ namespace ChangeNetworkName
                     string _lpDeviceLocation = "";
                     string _lpDeviceId = "";
                     string _lpConnectionId = "";
-                    string _lpFriendlyName = "";
+                    string _lpPropertyName = "";
 
-                    _lpFriendlyName = "NetConnectionID";
-                    if (networkAdapterClassObject[_lpFriendlyName] != null)
+                    _lpPropertyName = "NetConnectionID";
+                    if (networkAdapterClassObject[_lpPropertyName] != null)
                     {
-                        _lpConnectionId = networkAdapterClassObject[_lpFriendlyName].ToString();
+                        _lpConnectionId = networkAdapterClassObject[_lpPropertyName].ToString();
                         if (_lpConnectionId.IndexOf(net_org) < 0)
                         {
                             _lpConnectionId = "";
                         }
                     }
-                    _lpFriendlyName = "PNPDeviceID";
-                    if (networkAdapterClassObject[_lpFriendlyName] != null)
+                    _lpPropertyName = "PNPDeviceID";
+                    if (networkAdapterClassObject[_lpPropertyName] != null)
                     {
-                        _lpDeviceId = networkAdapterClassObject[_lpFriendlyName].ToString();
+                        _lpDeviceId = networkAdapterClassObject[_lpPropertyName].ToString();
                         foreach (var val in _lpPnPDeviceIDList.Select((val, idx) => new { Index = idx, Value = val }))
                         {
                             if (_lpDeviceId == val.Value)
@@ -712,10 +712,10 @@ namespace ChangeNetworkName
                 foreach (ManagementObject networkAdapterClassObject in networkAdapterClassCollection)
                 {
                     string _lpConnectionId = "";
-                    string _lpFriendlyName = "NetConnectionID";
-                    if (networkAdapterClassObject[_lpFriendlyName] != null)
+                    string _lpPropertyName = "NetConnectionID";
+                    if (networkAdapterClassObject[_lpPropertyName] != null)
                     {
-                        _lpConnectionId = networkAdapterClassObject[_lpFriendlyName].ToString();
+                        _lpConnectionId = networkAdapterClassObject[_lpPropertyName].ToString();
                         if (_lpConnectionId.IndexOf(net_temp) >= 0)
                         {
                             _lpOrg = _lpConnectionId;
