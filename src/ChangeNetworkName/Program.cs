@@ -57,10 +57,6 @@ namespace ChangeNetworkName
                 {
 
                 }
-                finally
-                {
-
-                }
             }
 
             Console.WriteLine("End Process: " + startInfo.FileName + " " + startInfo.Arguments);
@@ -248,7 +244,7 @@ namespace ChangeNetworkName
 
                             if (!(folderList.Contains(driverpackage)))
                             {
-                                string deviceinstance = "PCI\\" + ven.ToString() + "\\" + instance.ToString();
+                                string deviceinstance = "PCI\\" + ven + "\\" + instance;
                                 reinstallDeviceList.Add(deviceinstance);
                                 Console.WriteLine("\nreinstall Device=" + deviceinstance);
                             }
@@ -380,8 +376,7 @@ namespace ChangeNetworkName
         {
             try
             {
-                string _lp = string.Empty;
-                _lp = string.Format("{0}{1}", @"MACHINE\SYSTEM\CurrentControlSet\Enum\", instancePath);
+                string _lp = string.Format("{0}{1}", @"MACHINE\SYSTEM\CurrentControlSet\Enum\", instancePath);
                 Console.WriteLine(_lp);
 
                 Security.GrantAdministratorsAccess(_lp, Security.SE_OBJECT_TYPE.SE_REGISTRY_KEY);
@@ -551,9 +546,8 @@ namespace ChangeNetworkName
                 {
                     string _lpDeviceId = "";
                     string _lpLocation = "";
-                    string _lpPropertyName = "";
 
-                    _lpPropertyName = "DeviceID";
+                    string _lpPropertyName = "DeviceID";
                     if (pnpSignedDriverClassObject[_lpPropertyName] != null)
                     {
                         _lpDeviceId = pnpSignedDriverClassObject[_lpPropertyName].ToString();
@@ -585,9 +579,8 @@ namespace ChangeNetworkName
                     string _lpDeviceLocation = "";
                     string _lpDeviceId = "";
                     string _lpConnectionId = "";
-                    string _lpPropertyName = "";
 
-                    _lpPropertyName = "NetConnectionID";
+                    string _lpPropertyName = "NetConnectionID";
                     if (networkAdapterClassObject[_lpPropertyName] != null)
                     {
                         _lpConnectionId = networkAdapterClassObject[_lpPropertyName].ToString();
@@ -670,7 +663,7 @@ namespace ChangeNetworkName
                 }
                 else
                 {
-                    if (val.Value.connectionId != string.Format("{0}", net_org))
+                    if (val.Value.connectionId != net_org)
                     {
                         _lpOrg = val.Value.connectionId;
                         _lpNew = net_temp;
@@ -695,7 +688,7 @@ namespace ChangeNetworkName
                 }
                 else
                 {
-                    if (val.Value.connectionId != string.Format("{0}", net_org))
+                    if (val.Value.connectionId != net_org)
                     {
                         _lpOrg = net_temp;
                         _lpNew = net_org;
