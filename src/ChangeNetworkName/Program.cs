@@ -40,8 +40,8 @@ namespace ChangeNetworkName
             {
                 try
                 {
-                    proc.ErrorDataReceived += new DataReceivedEventHandler(exeps_ErrorDataReceived);
-                    proc.OutputDataReceived += new DataReceivedEventHandler(exeps_OutputDataReceived);
+                    proc.ErrorDataReceived += new DataReceivedEventHandler(proc_ErrorDataReceived);
+                    proc.OutputDataReceived += new DataReceivedEventHandler(proc_OutputDataReceived);
                     proc.StartInfo = startInfo;
                     proc.Start();
                     proc.BeginErrorReadLine();
@@ -63,12 +63,12 @@ namespace ChangeNetworkName
 
         }
 
-        static void exeps_OutputDataReceived(object sender, DataReceivedEventArgs e)
+        static void proc_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
             Console.WriteLine(e.Data);
         }
 
-        static void exeps_ErrorDataReceived(object sender, DataReceivedEventArgs e)
+        static void proc_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
             Console.WriteLine(e.Data);
         }
